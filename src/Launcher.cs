@@ -238,7 +238,7 @@ internal sealed class StageTray : ApplicationContext
         {
             Icon = icon,
             ContextMenuStrip = menu,
-            Text = "Scripture Stage",
+            Text = Launcher.AppName,
             Visible = true
         };
         tray.DoubleClick += delegate { OpenSafely(""); };
@@ -252,7 +252,7 @@ internal sealed class StageTray : ApplicationContext
                 timer.Stop();
                 MessageBox.Show(
                     "The local server stopped. Open Scripture Stage again to restart it.",
-                    "Scripture Stage");
+                    Launcher.AppName);
                 ExitThread();
                 return;
             }
@@ -268,7 +268,7 @@ internal sealed class StageTray : ApplicationContext
     private void OpenSafely(string path)
     {
         try { OpenWindow(path); }
-        catch (Exception error) { MessageBox.Show(error.Message, "Scripture Stage"); }
+        catch (Exception error) { MessageBox.Show(error.Message, Launcher.AppName); }
     }
 
     private void OpenWindow(string path)
