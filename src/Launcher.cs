@@ -168,8 +168,7 @@ internal sealed class LocalServer : IDisposable
             request.Proxy = null;
             request.AllowAutoRedirect = false;
             request.KeepAlive = false;
-            // Short timeouts keep each probe well inside the 75 ms polling loop and the 9 s
-            // startup budget.
+            // Short timeouts keep each probe well inside the 9 s startup budget.
             request.Timeout = 400;
             request.ReadWriteTimeout = 400;
             using (var response = request.GetResponse())
